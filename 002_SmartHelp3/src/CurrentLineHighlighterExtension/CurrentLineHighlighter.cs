@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Collections;
 using System.Threading;
+using Thread = System.Threading.Thread;
 using System.Runtime.InteropServices;
 using eldanix;
 using SmartHelp3.APIPatcher;

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Threading;
+using Thread = System.Threading.Thread;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 using EnvDTE;
@@ -132,6 +133,34 @@ namespace SmartHelp3.SmartOutlinerExtension
 			public int ending_line_offset;
 
 			public static readonly Fold[] empty = new Fold[0];
+		}
+
+		protected override void OnConnection(ext_ConnectMode connect_mode)
+		{
+			window_events = Globals.app.Events.get_WindowEvents(null);
+			window_events.WindowCreated += new _dispWindowEvents_WindowCreatedEventHandler(OnWindowCreated);
+			window_events.WindowClosing += new _dispWindowEvents_WindowClosingEventHandler(OnWindowClosing);
+			solution_events = Globals.app.Events.SolutionEvents;
+			solution_events.BeforeClosing += new _dispSolutionEvents_BeforeClosingEventHandler(OnSolutionBeforeClosing);
+
+			// this thread restores the folds of reopened documents
+			thread = new Thread(new ThreadStart(SmartOutlinerThread));
+			thread.Name = "SmartHelpExtension_SmartOutliner";
+			thread.Start();
+		}
+
+		protected override void OnDisconnection(ext_DisconnectMode remove_mode)
+		{
+			window_events.WindowCreated -= new _dispWindowEvents_WindowCreatedEventHandler(OnWindowCreated);
+			window_events.WindowClosing -= new _dispWindowEvents_WindowClosingEventHandler(OnWindowClosing);
+			solution_events.BeforeClosing -= new _dispSolutionEvents_BeforeClosingEventHandler(OnSolutionBeforeClosing);
+			window_events = null;
+			solution_events = null;
+
+			// The polling loop never exits by itself, so the thread must be aborted.
+			if (thread.IsAlive) thread.Abort();
+			thread = null;
+			lock (pending_unfolds) pending_unfolds.Clear();
 		}
 
 		protected override Options[] GetOptions()
