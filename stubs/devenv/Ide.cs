@@ -95,7 +95,7 @@ namespace devenv
 					case "wait": Thread.Sleep(int.Parse(arg)); break;
 					case "open": Open(arg); break;
 					case "close": Close(); break;
-					case "exec": ExecuteCommand(arg, ""); break;
+					case "exec": ExecuteCommand(arg, ""); Focus(active); break;
 					default: lock(sync) Edit(words[0], arg); break;
 				}
 			}
@@ -148,9 +148,7 @@ namespace devenv
 				win= new Win(this, doc, editor, view);
 				doc.windows.Add(win);
 				windows.Add(win);
-				active= win;
-				APIChain.Call("msenv.dll", "user32.dll", "CreateCaret", new PatchFunction(One), editor, 0, 1, line_height);
-				Caret(doc);
+				Focus(win);
 			}
 			Fire(window_created, Proxy.Wrap(win));
 		}
@@ -165,14 +163,25 @@ namespace devenv
 				User32.DestroyWindow(active.view);
 				active.doc.windows.Remove(active);
 				windows.Remove(active);
-				active= windows.Count>0? (Win)windows[windows.Count-1]: null;
-				if(active!=null) Caret(active.doc);
+				Focus(windows.Count>0? (Win)windows[windows.Count-1]: null);
 			}
 		}
 
 		private void Fire(Delegate handlers, params object[] args)
 		{
 			if(handlers!=null) handlers.DynamicInvoke(args);
+		}
+
+		// The window that gets the focus (back, also after a command) makes its caret.
+		internal void Focus(Win win)
+		{
+			lock(sync)
+			{
+				active= win;
+				if(win==null) return;
+				APIChain.Call("msenv.dll", "user32.dll", "CreateCaret", new PatchFunction(One), win.hwnd, 0, 1, line_height);
+				Caret(win.doc);
+			}
 		}
 
 		// msenv.dll moves the caret of the active window.
@@ -322,8 +331,7 @@ namespace devenv
 		{
 			ide.windows.Remove(this);
 			ide.windows.Add(this);
-			ide.active= this;
-			ide.Caret(doc);
+			ide.Focus(this);
 		}
 	}
 
