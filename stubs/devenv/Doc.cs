@@ -87,6 +87,12 @@ namespace devenv
 			return row;
 		}
 
+		// the selection's top and bottom: line, offset, line, offset
+		internal int[] Range()
+		{
+			return IsActiveEndGreater? new int[]{anchor_line, anchor_offset, line, offset}: new int[]{line, offset, anchor_line, anchor_offset};
+		}
+
 		internal void MoveTo(int l, int o, bool extend)
 		{
 			line= Math.Max(1, Math.Min(l, lines.Length));
@@ -166,11 +172,10 @@ namespace devenv
 		// A collapsed fold of the selection; the caret goes to its start.
 		public void OutlineSection()
 		{
-			bool forward= IsActiveEndGreater;
-			folds.Add(forward? new Fold(anchor_line, anchor_offset, line, offset, true): new Fold(line, offset, anchor_line, anchor_offset, true));
+			int[] range= Range();
+			folds.Add(new Fold(range[0], range[1], range[2], range[3], true));
 			folds.Sort();
-			if(forward) SwapAnchor();
-			Collapse();
+			MoveTo(range[0], range[1], false);
 		}
 
 		// The selected text, and the folds inside it as "Hidden Text Banner Format": the count,
@@ -178,13 +183,12 @@ namespace devenv
 		// selection's first) and unfolded.
 		public void Copy()
 		{
-			bool forward= IsActiveEndGreater;
-			int top_line= forward? anchor_line: line, top_offset= forward? anchor_offset: offset;
-			int bottom_line= forward? line: anchor_line, bottom_offset= forward? offset: anchor_offset;
+			int[] range= Range();
+			int top_line= range[0], bottom_line= range[2];
 			StringBuilder text= new StringBuilder();
 			for(int l= top_line; l<=bottom_line; l++)
 			{
-				int from= l==top_line? top_offset-1: 0, to= l==bottom_line? bottom_offset-1: lines[l-1].Length;
+				int from= l==top_line? range[1]-1: 0, to= l==bottom_line? range[3]-1: lines[l-1].Length;
 				text.Append(lines[l-1].Substring(from, Math.Max(0, to-from))).Append(l<bottom_line? "\r\n": "");
 			}
 			ArrayList inside= new ArrayList();

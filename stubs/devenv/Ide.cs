@@ -19,7 +19,9 @@ namespace devenv
 {
 	public class Ide
 	{
-		public static readonly object sync= new object(); // the IDE's state: one caller at a time
+		// The IDE's state: one caller at a time. The add-in's event handlers and commands are called
+		// outside it, since its threads hold their own locks while they call the IDE.
+		public static readonly object sync= new object();
 		public const int plain_text= 0xFFFFFF, selection= 0xFF9933; // COLORREF: #FFFFFF, #3399FF
 		public const int line_height= 16, char_width= 8, page= 20; // page: TextPane.Height, in lines
 
@@ -198,18 +200,16 @@ namespace devenv
 			Doc doc= active.doc;
 			int hdc= APIChain.Call("msenv.dll", "user32.dll", "BeginPaint", new PatchFunction(BeginPaint), active.hwnd, 0);
 			int memory_dc= APIChain.Call("msenv.dll", "gdi32.dll", "CreateCompatibleDC", new PatchFunction(CreateCompatibleDC), hdc);
-			bool forward= doc.IsActiveEndGreater;
-			int top_line= forward? doc.anchor_line: doc.line, top_offset= forward? doc.anchor_offset: doc.offset;
-			int bottom_line= forward? doc.line: doc.anchor_line, bottom_offset= forward? doc.offset: doc.anchor_offset;
+			int[] range= doc.Range();
 			for(int l=1; l<=doc.lines.Length; l++)
 			{
 				if(doc.Hidden(l)) continue;
 				string text= doc.lines[l-1];
 				int from= text.Length, to= text.Length;
-				if(l>=top_line && l<=bottom_line)
+				if(l>=range[0] && l<=range[2])
 				{
-					from= Math.Min(l==top_line? top_offset-1: 0, text.Length);
-					to= Math.Max(from, Math.Min(l==bottom_line? bottom_offset-1: text.Length, text.Length));
+					from= Math.Min(l==range[0]? range[1]-1: 0, text.Length);
+					to= Math.Max(from, Math.Min(l==range[2]? range[3]-1: text.Length, text.Length));
 				}
 				int[] cuts= new int[]{0, from, to, text.Length};
 				painted_line= l;
