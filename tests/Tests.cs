@@ -71,6 +71,14 @@ public class Tests: IDisposable
 		o.GetType().GetField(name, BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic).SetValue(o, value);
 	}
 
+	private static readonly Type outliner_chunk= typeof(SmartOutliner).GetNestedType("SaveFile_SmartOutlinerExtension", BindingFlags.NonPublic);
+
+	// the active document's text editor window
+	private static int Editor()
+	{
+		return (int)Globals.app.ActiveDocument.Windows.Item(1).HWnd;
+	}
+
 	private static SmartHelpExtension Ext(Type type)
 	{
 		return SmartHelpExtension.FindExtension(type);
@@ -87,7 +95,7 @@ public class Tests: IDisposable
 	private static bool Saved(string name)
 	{
 		using(SaveFile save= new SaveFile(SmartHelp.GetSaveFile(), true))
-			return ((Hashtable)Field(save.GetChunk(typeof(SmartOutliner).GetNestedType("SaveFile_SmartOutlinerExtension", BindingFlags.NonPublic)), "documents")).Contains(name);
+			return ((Hashtable)Field(save.GetChunk(outliner_chunk), "documents")).Contains(name);
 	}
 
 	[Fact]
@@ -105,7 +113,7 @@ public class Tests: IDisposable
 	{
 		string path= Path.Combine(Path.GetTempPath(), "readonly.sav");
 		File.Delete(path);
-		using(SaveFile save= new SaveFile(path, true)) save.GetChunk(typeof(SmartOutliner).GetNestedType("SaveFile_SmartOutlinerExtension", BindingFlags.NonPublic));
+		using(SaveFile save= new SaveFile(path, true)) save.GetChunk(outliner_chunk);
 		Assert.False(File.Exists(path));
 	}
 
@@ -160,7 +168,7 @@ public class Tests: IDisposable
 	public void Editor_windows_are_found_and_told_apart()
 	{
 		Run("open FILE");
-		int editor= (int)Globals.app.ActiveDocument.Windows.Item(1).HWnd;
+		int editor= Editor();
 		Assert.Equal(editor, (int)SmartOutliner.FindNamedTextWindow("Folds.cs"));
 		Assert.Equal(0, (int)SmartOutliner.FindNamedTextWindow(""));
 		Assert.Equal(0, (int)SmartOutliner.FindNamedTextWindow("Other.cs"));
@@ -212,7 +220,7 @@ public class Tests: IDisposable
 	public void Caret_moves_repaint_the_window_or_the_two_lines()
 	{
 		Run("open FILE", "caret 3", "paint", "caret 5");
-		int editor= (int)Globals.app.ActiveDocument.Windows.Item(1).HWnd;
+		int editor= Editor();
 		Win32.RECT rect;
 		Assert.True(User32.GetUpdateRect(editor, out rect, false));
 		Assert.Equal(new Win32.RECT(0, 0, 800, 16000), rect);
@@ -243,7 +251,7 @@ public class Tests: IDisposable
 	public void Only_fresh_paint_DCs_of_an_editor_are_highlighted()
 	{
 		Run("open FILE", "caret 3");
-		int editor= (int)Globals.app.ActiveDocument.Windows.Item(1).HWnd;
+		int editor= Editor();
 		Assert.Equal(Ide.plain_text, DrawnOn(next_dc++, 0));
 		Assert.Equal(Ide.plain_text, DrawnOn(APIChain.Call("msenv.dll", "user32.dll", "BeginPaint", new PatchFunction(NewDC), editor, 0), 600));
 		Assert.Equal(Utils.RGB(255, 224, 224), DrawnOn(APIChain.Call("msenv.dll", "user32.dll", "BeginPaint", new PatchFunction(NewDC), editor, 0), 0));
