@@ -92,10 +92,10 @@ public class Tests: IDisposable
 		return status;
 	}
 
-	private static bool Saved(string name)
+	private static bool Saved(string path)
 	{
 		using(SaveFile save= new SaveFile(SmartHelp.GetSaveFile(), true))
-			return ((Hashtable)Field(save.GetChunk(outliner_chunk), "documents")).Contains(name);
+			return ((Hashtable)Field(save.GetChunk(outliner_chunk), "documents")).Contains(path);
 	}
 
 	[Fact]
@@ -123,12 +123,12 @@ public class Tests: IDisposable
 		Assert.Contains("3 #FFE0E0 	void F()", Run("open FILE", "caret 3", "paint"));
 		Assert.Equal(vsCommandStatus.vsCommandStatusSupported|vsCommandStatus.vsCommandStatusEnabled, Status("SHOptions"));
 		Run("select 3 6", "hide", "close");
-		Assert.True(Saved("Folds.cs"));
+		Assert.True(Saved(file));
 
 		ide.Quit();
 		File.Delete(SmartHelp.GetSaveFile());
 		Assert.DoesNotContain("#FFE0E0", Run("open FILE", "caret 3", "select 3 6", "hide", "paint", "close"));
-		Assert.False(Saved("Folds.cs"));
+		Assert.False(Saved(file));
 		ide= null;
 	}
 
@@ -143,7 +143,7 @@ public class Tests: IDisposable
 		Assert.Contains("5 #FFE0E0", Run("caret 5", "paint"));
 
 		Run("exec " + prog_id + "SHSmartOutliner", "select 3 6", "hide", "close");
-		Assert.False(Saved("Folds.cs"));
+		Assert.False(Saved(file));
 		Assert.False(Ext(typeof(SmartOutliner)).enabled);
 
 		object variant_in= null, variant_out= null;
@@ -180,9 +180,18 @@ public class Tests: IDisposable
 	[Fact]
 	public void Manual_folds_and_caret_come_back_after_reopening()
 	{
-		Run("open FILE", "select 2 5", "hide", "select 7 9", "hide", "toggle", "caret 6", "close", "open FILE", "wait 2000");
+		string same_name= Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "other")).FullName, "Folds.cs");
+		File.WriteAllLines(same_name, text);
+		Run("open FILE", "select 2 5", "hide", "select 7 9", "hide", "toggle", "caret 6", "close", "open " + same_name, "wait 2000");
+		Assert.Equal("", Run("folds"));
+		Run("close", "open FILE", "wait 2000");
 		Assert.Equal("2-5 collapsed\n7-9 expanded\n", Run("folds").Replace("\r", ""));
 		Assert.Contains("6 #FFE0E0", Run("paint"));
+
+		// a saved caret below the end of a file shortened outside the editor
+		Run("caret 10", "close");
+		File.WriteAllLines(file, new ArraySegment<string>(text, 0, 9));
+		Assert.Equal("2-5 collapsed\n7-9 expanded\n", Run("open FILE", "wait 2000", "folds").Replace("\r", ""));
 	}
 
 	[Fact]
@@ -201,10 +210,10 @@ public class Tests: IDisposable
 		string other= Path.Combine(Path.GetTempPath(), "Plain.cs");
 		File.WriteAllLines(other, text);
 		Run("open " + other, "open FILE", "select 2 5", "hide", "open FILE", "close");
-		Assert.False(Saved("Folds.cs"));
+		Assert.False(Saved(file));
 		Run("close", "close");
-		Assert.True(Saved("Folds.cs"));
-		Assert.False(Saved("Plain.cs"));
+		Assert.True(Saved(file));
+		Assert.False(Saved(other));
 	}
 
 	[Fact]

@@ -133,7 +133,12 @@ namespace devenv
 		public object TextPane {get{return this;}}
 		public int Height {get{return Ide.page;}}
 
-		public void MoveToLineAndOffset(int l, int o, bool extend) {MoveTo(l, o, extend);}
+		// A line outside the document is refused, as in the IDE; an offset past the line's end stops there.
+		public void MoveToLineAndOffset(int l, int o, bool extend)
+		{
+			if(l<1 || l>lines.Length) throw new ArgumentException("Value does not fall within the expected range.");
+			MoveTo(l, o, extend);
+		}
 
 		public void GotoLine(int l, bool select) {MoveTo(l, 1, false);}
 

@@ -208,10 +208,11 @@ namespace SmartHelp3.SmartOutlinerExtension
 									try
 									{
 										ResumeUnfoldInfo(pending_unfolds[i] as UnfoldInfo);
-										pending_unfolds.RemoveAt(i);
-										i--;
 									}
 									catch {}
+									// restored once, even when it failed part way
+									pending_unfolds.RemoveAt(i);
+									i--;
 								}
 						}
 				}
@@ -291,7 +292,7 @@ namespace SmartHelp3.SmartOutlinerExtension
 
 						object ui_o;
 
-						if (myHashtable.Get(save.documents, doc.Name, out ui_o))
+						if (myHashtable.Get(save.documents, doc.FullName, out ui_o))
 						{
 							UnfoldInfo ui = ui_o as UnfoldInfo;
 
@@ -384,17 +385,17 @@ namespace SmartHelp3.SmartOutlinerExtension
 						// A document with no folds has its stored entry removed instead of saving
 						// an empty one.
 						if (folds != null && folds.Count > 0)
-							save.documents[doc.Name] = new UnfoldInfo((int[]) folds.ToArray(typeof(int)),
+							save.documents[doc.FullName] = new UnfoldInfo((int[]) folds.ToArray(typeof(int)),
 																		ver_scroll, hor_scroll,
 																		sel_start_line, sel_start_offset,
 																		sel_end_line, sel_end_offset);
 						else if (manual_folds != null && manual_folds.Length > 0)
-							save.documents[doc.Name] = new UnfoldInfo(manual_folds,
+							save.documents[doc.FullName] = new UnfoldInfo(manual_folds,
 																		ver_scroll, hor_scroll,
 																		sel_start_line, sel_start_offset,
 																		sel_end_line, sel_end_offset);
 						else
-							save.documents.Remove(doc.Name);
+							save.documents.Remove(doc.FullName);
 					}
 					finally{s.Dispose();}
 				}
