@@ -24,7 +24,7 @@ namespace SmartHelp3.CurrentLineHighlighterExtension
 	internal sealed partial class CurrentLineHighlighter: SmartHelpExtension
 	{
 		/* a special value */
-		private const int pos_unknown= -0x2710; //-10000
+		private const int pos_unknown= -10000;
 
 
 		private sealed class Line
