@@ -11,16 +11,16 @@ using eldanix;
 
 namespace SmartHelp3.SmartOutlinerExtension
 {
-	[GuideAttribute("...SmartOutliner.html")]
-	[DoneAttribute]
-	[CommentAttribute("Folds not saved if designer window is opened.")]
+	[Guide("...SmartOutliner.html")]
+	[Done]
+	[Comment("Folds not saved if designer window is opened.")]
 	sealed class SmartOutliner : SmartHelpExtension
 	{
 		private EnvDTE.WindowEvents window_events = null;
 		private EnvDTE.SolutionEvents solution_events = null;
 		
 		public const string VsTextBufferClass = "{8E7B96A8-E33D-11D0-A6D5-00C04FB67F6A}";
-		private const int pooling_period = 300;
+		private const int polling_period = 300;
 
 		/// <summary>
 		/// Number of ints per fold in the clipboard fold data: two offsets, two lines and an
@@ -30,10 +30,10 @@ namespace SmartHelp3.SmartOutlinerExtension
 
 		private Thread thread = null;
 
-		[MapTargetAttribute]
+		[MapTarget]
 		private int unfold_delay = 4;
 
-		[MapTargetAttribute]
+		[MapTarget]
 		private int outlining_mode = (int) OUTLINING_MODE.MANUAL;
 
 		private enum OUTLINING_MODE
@@ -207,7 +207,7 @@ namespace SmartHelp3.SmartOutlinerExtension
 								{
 									try
 									{
-										ResumeUnfoldInfo(pending_unfolds[i] as UnfoldInfo);
+										ResumeUnfoldInfo(ui);
 									}
 									catch {}
 									// restored once, even when it failed part way
@@ -220,7 +220,7 @@ namespace SmartHelp3.SmartOutlinerExtension
 				finally
 				{
 					// The poll period in milliseconds; the thread never exits.
-					Thread.Sleep(pooling_period);
+					Thread.Sleep(polling_period);
 				}
 		}
 
@@ -410,7 +410,7 @@ namespace SmartHelp3.SmartOutlinerExtension
 
 			HWND vchwnd = new MSDN(true).GetVCWindow();
 			HWND upper = MSDN.FindChildWindow(vchwnd, Globals.VC_MDI_CONTAINTER);
-			Globals.strings[] strings = (Globals.strings[]) Array.CreateInstance(typeof(Globals.strings), Globals.VC_DOCKING_VIEW.Length);
+			Globals.strings[] strings = new Globals.strings[Globals.VC_DOCKING_VIEW.Length];
 			for (int i=0; i < Globals.VC_DOCKING_VIEW.Length; i++)
 			{
 				strings[i] = (Globals.strings) Globals.VC_DOCKING_VIEW[i].Clone();

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace SmartHelp3.SmartOutlinerExtension
 {
-	[OptionsIconAttribute("...SmartOutliner.bmp")]
+	[OptionsIcon("...SmartOutliner.bmp")]
 	class SmartOutlinerPage : Options
 	{
 		private System.Windows.Forms.Label label2;
