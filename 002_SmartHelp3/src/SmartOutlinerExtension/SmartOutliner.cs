@@ -702,9 +702,9 @@ namespace SmartHelp3.SmartOutlinerExtension
 								// NUM_OF_FIELDS_IN_CHUNK ints; with 3 folds and 5 fields the
 								// stream must hold 3*5+1 = 16 ints, otherwise nothing is parsed
 								// and Fold.empty is returned.
-								int num_of_chunks = ints[0] * NUM_OF_FIELDS_IN_CHUNK + 1;
+								int num_of_ints = ints[0] * NUM_OF_FIELDS_IN_CHUNK + 1;
 
-								if (ints.Length == num_of_chunks)		// dummy check
+								if (ints.Length == num_of_ints)		// dummy check
 								{
 									ArrayList folds = new ArrayList();
 
@@ -712,7 +712,7 @@ namespace SmartHelp3.SmartOutlinerExtension
 									// 1..5, 6..10, 11..15  chunks of UnfoldInfo values, each with following fields
 									// offset, line, offset, line, unfolded
 
-									for (int i=1; i < num_of_chunks; i += NUM_OF_FIELDS_IN_CHUNK)
+									for (int i=1; i < num_of_ints; i += NUM_OF_FIELDS_IN_CHUNK)
 									{
 										Fold fold = new Fold();
 										fold.starting_line_offset = ints[i];
